@@ -27,7 +27,7 @@ namespace setTemplateDir
                 aFiles = Directory.GetFiles(sBMDSHome + "Data\\SessionFiles");
                 foreach(string sFile in aFiles)
                 {
-                    if(sFile.EndsWith(".ssn") || sFile.ToLower().EndsWith(".tum") )
+                    if(sFile.ToLower().EndsWith(".ssn") || sFile.ToLower().EndsWith(".tum") )
                     {
                         // bSame is set once any file already points into the installation. It is
                         // never reset, so the remaining files are skipped and later calls to doIt
@@ -67,13 +67,14 @@ namespace setTemplateDir
                 xmlSet.IgnoreComments = true;
                 xmlSet.IgnoreProcessingInstructions = true;
                 xmlSet.IgnoreWhitespace = true;
-                XmlReader xmlRead = XmlReader.Create(sFile, xmlSet);
+                XmlReader xmlRead = null;
                 int iChanged = 0;
 #endregion
                 try
                 {
-                    // A load or parse failure returns the exception message, and the finally block
-                    // still closes the reader.
+                    // An open, load or parse failure returns the exception message, and the finally
+                    // block still closes the reader.
+                    xmlRead = XmlReader.Create(sFile, xmlSet);
                     xmlSSd.Load(xmlRead);
                     System.Xml.XPath.XPathNavigator nav = xmlSSd.CreateNavigator();
                     System.Xml.XPath.XPathNodeIterator iter = null;
@@ -83,7 +84,7 @@ namespace setTemplateDir
                     if(sFile.ToLower().EndsWith(".tum"))
                     {
                         xmlEl = xmlSSd.DocumentElement;
-                        if(xmlEl.HasAttributes && xmlEl.GetAttribute("OutFile")!=null)
+                        if(xmlEl.HasAttributes && xmlEl.HasAttribute("OutFile"))
                         {
                             sbSearch.Clear();
                             sbSearch.Append(xmlEl.GetAttribute("OutFile").ToLower());
@@ -156,7 +157,7 @@ namespace setTemplateDir
                 catch(Exception ex)
                 { return ex.Message; }
                 finally
-                { xmlRead.Close(); }
+                { if(xmlRead != null) xmlRead.Close(); }
 
                 //.............  Write back changes if we made any  ............
                 if(iChanged > 0)

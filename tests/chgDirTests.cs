@@ -77,6 +77,12 @@ namespace setTemplateDir.Tests
 
             Assert.NotEmpty(Assert.Single(aReturn));
             Assert.Equal("<BMDSDataSession><DataPath>", File.ReadAllText(sFile));
+
+            // A file held open by another program can't be opened for reading.
+            string sLockedHome = newHome();
+            string sLocked = write(sLockedHome, "d.ssn", "<BMDSDataSession/>");
+            using(new FileStream(sLocked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            { Assert.NotEmpty(Assert.Single(new chgDir(sLockedHome).doIt())); }
         }
 
         [Fact]
